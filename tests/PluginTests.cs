@@ -71,5 +71,46 @@ namespace MelraTro {
   [Fact] public void After_unload_native_offers_are_no_longer_rewritten(){
    UnityEngine.Object.Destroy(plugin.gameObject);Assert.Equal("BAO_OfferSword•MKXLII",Play(Sword).Traders[0].GetString("coinTraderRewardDataName"));plugin=Host.Load();
   }
+  [Fact] public void Pool_tiers_spread_down_from_recipes_and_smelters_and_the_first_matching_category_wins(){
+   Play("[]",edit:w=>{((JArray)w["recipes"]).Add(JObject.Parse("{\"item\":\"SwordIron_bal\",\"resources\":[\"Bronze_bal\"]}"));((JArray)w["recipes"]).Add(JObject.Parse("{\"item\":\"Bread\",\"resources\":[\"Salt\"]}"));((JArray)w["items"]).Add(JObject.Parse("{\"name\":\"SpicedMead_bal\",\"m_itemType\":\"Consumable\",\"m_maxStackSize\":5}"));((JArray)w["items"]).Add(JObject.Parse("{\"name\":\"Ghost_bal\",\"m_maxStackSize\":0}"));});
+   Dictionary<string,JObject> pools=Pools().ToDictionary(x=>(string)x["prefab"]);
+   foreach(var (id,category,tier) in new[]{("Bronze_bal","ingredient-material",2f),("Copper_bal","ore-or-ingot",2f),("CopperOre_bal","ore-or-ingot",2f),("IronScrap_bal","ore-or-ingot",3f),("Salt","ingredient-material",-1f),("HelmetIron_bal","ingredient-material",3f),("SpicedMead_bal","spice",-1f),("MeadHealth_bal","potion-mead-alchemy",-1f),("BAO_AlchemyTonic","potion-mead-alchemy",-1f),("Bread","food",-1f)}){Assert.Equal(category,(string)pools[id]["category"]);Assert.Equal(tier,(float)pools[id]["tier"]);}
+   Assert.DoesNotContain(new[]{"TrophyBoar_bal","CryptKey_bal","Coins","Ghost_bal"},pools.ContainsKey);
+  }
+  static World Crate(string set,string items,int slots,int count=1,float seconds=3)=>Play("[{\"do\":\"crate\",\"prefab\":\"CargoCrate\",\"x\":2500,\"count\":"+count+",\"slots\":"+slots+",\"items\":"+items+",\"set\":{"+set+"}}]",96,w=>w["seconds"]=seconds);
+  [Fact] public void Crates_flagged_built_or_unmarked_get_nothing_empty_and_full_ones_wait_and_the_worker_is_bounded(){
+   Plugin.Pending.Clear();
+   foreach(string set in new[]{Marks+",\"dungeonLootingCrate\":1",Marks+",\"creator\":5000000001",""}){Container c=Crate(set,"[\"Wood_bal\"]",1).Crates[0];Assert.Equal(0,Zdo(c).GetInt("bao731•loot"));Assert.Single(c.GetInventory().GetAllItems());}
+   Container empty=Crate(Marks,"[]",8).Crates[0];Assert.True(Plugin.Pending.ContainsKey(empty));Assert.Equal(0,Zdo(empty).GetInt("bao731•loot"));
+   Container full=Crate(Marks,"[\"Wood_bal\",\"Flint_bal\"]",2).Crates[0];Assert.Equal(1,Zdo(full).GetInt("bao731•loot"));
+   full.GetInventory().RemoveItem(full.GetInventory().GetAllItems()[0]);Assert.Equal(2,Zdo(full).GetInt("bao731•loot"));Assert.Equal(2,full.GetInventory().GetAllItems().Count);
+   UnityEngine.Time.Step(91);Assert.False(Plugin.Pending.ContainsKey(empty));
+   Plugin.Items.Clear();Plugin.Pending.Clear();World many=Crate(Marks,"[\"Wood_bal\"]",8,70,0);int Rolled()=>many.Crates.Count(x=>Zdo(x).GetInt("bao731•loot")!=0);int before=Rolled();UnityEngine.Time.Step(1);Assert.Equal(32,Rolled()-before);
+  }
+  static ZDO Trader(string set,Action<JObject> edit=null)=>Play("[{\"do\":\"trader\",\"prefab\":\"BAO_CoinTrader\",\"x\":2500,\"set\":{"+set+"}}]",1,edit).Traders[0];
+  [Fact] public void Traders_excluded_or_without_gear_or_candidates_are_not_rolled_and_a_bound_offer_follows_the_durability_formula(){
+   const string sword="\"coinTraderRewardDataName\":\"BAO_OfferSword•MKXLII\"";
+   foreach(string set in new[]{"\"isWelcomeTrader\":1,"+sword,"\"playerTradedOnce\":1,"+sword,"\"enigma•summer•ally\":1,"+sword,"\"coinTraderRewardDataName\":\"BAO_OfferMead\""})Assert.Equal(0,Trader(set).GetInt("bao731•decision"));
+   Assert.Equal(0,Trader(sword,w=>w["recipes"]=new JArray()).GetInt("bao731•decision"));
+   ZDO z=Trader("\"coinTraderRewardDataName\":\"BAO_OfferHelmet•v1\"");int q=z.GetInt("bao731•quality"),t=z.GetInt("bao731•temper");float basic=1000+(q-1)*200,target=Math.Max(basic,4000+2*(q-1)*200);
+   Assert.InRange(q,1,4);Assert.Equal(Plugin.Data.Equipment[z.GetString("bao731•prefab")].Reward,z.GetString("coinTraderRewardDataName"));Assert.EndsWith(" · durability "+(basic+(target-basic)*(t==1?0.25f:t==2?0.5f:1f)),z.GetString("bao731•label"));
+  }
+  [Fact] public void Reports_are_spaced_capped_cut_cleaned_and_taken_only_from_the_own_character_on_the_server(){
+   Play("[{\"do\":\"say\",\"peer\":1,\"text\":\"bug on a client\"}]",edit:w=>{w["server"]=false;w["uid"]=2;w["peers"]=JArray.Parse("[{\"m_uid\":1}]");});Assert.Empty(Reports());
+   Play("[{\"do\":\"say\",\"peer\":300,\"text\":\"bug one\"},{\"at\":1,\"do\":\"say\",\"peer\":300,\"text\":\"bug one\"},{\"at\":1.5,\"do\":\"say\",\"peer\":300,\"text\":\"bug two\"},{\"at\":2,\"do\":\"say\",\"peer\":301,\"via\":300,\"text\":\"bug not mine\"},{\"at\":2.5,\"do\":\"say\",\"peer\":301,\"text\":\"bug "+new string('a',498)+"\\tb"+new string('c',100)+"\"}]",edit:w=>w["peers"]=JArray.Parse("[{\"m_uid\":300,\"m_playerID\":1},{\"m_uid\":301,\"m_playerID\":2}]"));
+   JObject[] saved=Reports().Select(JObject.Parse).ToArray();Assert.Equal("one",(string)saved[0]["message"]);Assert.Equal(new string('a',498)+" b",(string)saved[1]["message"]);Assert.True((bool)saved[1]["truncated"]);
+   Assert.Equal(new[]{"BAO_Beta_ReportAck(Bug report saved: "+saved[0]["report_id"]+")","BAO_Beta_ReportAck(Please wait 10 seconds between bug reports.)"},Sent(300));Assert.Equal(new[]{"BAO_Beta_ReportAck(Bug report saved: "+saved[1]["report_id"]+" (first 500 characters))"},Sent(301));
+   Queue<DateTimeOffset> global=(Queue<DateTimeOffset>)typeof(Plugin).GetField("GlobalReports",BindingFlags.NonPublic|BindingFlags.Static).GetValue(null);global.Clear();
+   Play(new JArray(Enumerable.Range(1000,121).Select(n=>new JObject{["do"]="say",["peer"]=n,["text"]="bug "+n})).ToString(),edit:w=>w["peers"]=new JArray(Enumerable.Range(1000,121).Select(n=>new JObject{["m_uid"]=n})));global.Clear();
+   Assert.StartsWith("BAO_Beta_ReportAck(Bug report saved",Sent(1119).Single());Assert.Equal("BAO_Beta_ReportAck(The report log is busy. Please try again in one minute.)",Sent(1120).Single());
+  }
+  static void Throw(){throw new InvalidOperationException();}
+  [Fact] public void Expand_World_Prefabs_entries_marked_native_or_paid_keep_their_data_and_a_throwing_write_gets_its_entry_back(){
+   foreach(string flag in new[]{"enigma•coinOffer•schema","playerTradedOnce"})Assert.Equal("BAO_OfferHelmet•v1",Play("[{\"do\":\"trader\",\"prefab\":\"BAO_CoinTrader\",\"x\":2500,\"ewp\":true,\"set\":{\"coinTraderRewardDataName\":\"BAO_OfferHelmet•v1\",\"CoinTrader\":1,\""+flag+"\":1}}]").Traders[0].GetString("coinTraderRewardDataName"));
+   Data.ResolvedDataEntry entry=new Data.ResolvedDataEntry();entry.Strings[ZDO.Hash("coinTraderRewardDataName")]="BAO_OfferHelmet•v1";entry.Ints[ZDO.Hash("CoinTrader")]=1;var strings=entry.Strings;var ints=entry.Ints;
+   Harmony harmony=new Harmony("tests.throwing-write");harmony.Patch(AccessTools.Method(typeof(Data.ResolvedDataEntry),"Write"),new HarmonyMethod(typeof(PluginTests),nameof(Throw)){priority=Priority.Last});
+   try{Assert.Throws<InvalidOperationException>(()=>entry.Write(new ZDO{m_uid=new ZDOID(1,1),m_prefab=ZDO.Hash("BAO_CoinTrader"),m_owner=1}));}finally{harmony.UnpatchAll(harmony.Id);}
+   Assert.Same(strings,entry.Strings);Assert.Same(ints,entry.Ints);
+  }
  }
 }
