@@ -7,7 +7,7 @@ using System.Reflection;
 using UnityEngine;
 
 namespace BepInEx {
- [AttributeUsage(AttributeTargets.Class)] public sealed class BepInPlugin:Attribute{public readonly string GUID,Name,Version;public BepInPlugin(string guid,string name,string version){GUID=guid;Name=name;Version=version;}}
+ [AttributeUsage(AttributeTargets.Class)] public sealed class BepInPlugin:Attribute{public readonly string Name;public BepInPlugin(string guid,string name,string version){Name=name;}}
  [AttributeUsage(AttributeTargets.Class,AllowMultiple=true)] public sealed class BepInDependency:Attribute{public enum DependencyFlags{HardDependency=1,SoftDependency=2}public BepInDependency(string guid,DependencyFlags flags){}}
  public sealed class PluginInfo{public string Location{get;internal set;}}
  public static class Paths{public static string BepInExRootPath{get;set;}}
